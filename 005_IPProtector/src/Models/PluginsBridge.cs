@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using IPProtector.UI;
 using IPProtector.Properties;
 using IPProtectorCommon;
 using IPProtectorCommon.Protocol;

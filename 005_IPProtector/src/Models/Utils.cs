@@ -10,11 +10,11 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
 using System.Security.Principal;
-using IPProtector.Controllers;
 using IPProtector.ViewModels;
 using IPProtector.Views;
 using IPProtectorCommon.Tools;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Resolution;
 using System.Text.RegularExpressions;
 using System.Reflection.Emit;
 
@@ -26,7 +26,7 @@ namespace IPProtector.Models
         internal static int AppProcessId { get; private set; }
         internal static string UAppId { get; private set; }
 
-        static IUnityContainer Container;
+        internal static IUnityContainer Container;
         //main app data
         internal static string AppMainFile { get; private set; }
         internal static string AppMainFileFullName { get; private set; }

@@ -7,9 +7,6 @@ using System.Reflection;
 
 namespace IPProtector.ViewModels
 {
-    using Utils;
-    using Resources.Strings;
-
     [Obfuscation(Exclude = true)]
     internal class AboutWindowViewModel : ViewModelBase
     {

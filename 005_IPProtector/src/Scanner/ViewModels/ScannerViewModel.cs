@@ -9,7 +9,9 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 
 using IPProtector.Commands;
-using Microsoft.Practices.Unity;
+using Unity;
+using IPProtectorCommon.Tools;
+using IPProtector.Scanner.DPI;
 
 using IPProtector.ViewModels;
 using IPProtector.Models;

@@ -1,0 +1,9 @@
+namespace IPProtector.Scanner.Models
+{
+    /// <summary>
+    /// The scanner's model; the checks themselves live in ScannerViewModel.
+    /// </summary>
+    class ScannerModel
+    {
+    }
+}

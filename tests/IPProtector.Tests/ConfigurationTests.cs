@@ -35,8 +35,8 @@ namespace IPProtector.Tests
             Configuration configuration = Configuration.Instance;
 
             Assert.Equal("http://127.0.0.1:8090/", configuration.Servers["Main"].Address);
-            Assert.Equal(md5, configuration.Files.GetElementByBame("PPVpnPlugin").Hash);
-            Assert.Equal((int)DictionaryLogicType.Starter, configuration.Files.GetElementByBame("PrivacyProtectorUpdater").LogicType);
+            Assert.Equal(md5, configuration.Files.GetElementByBame("PPVpnPlugin.dll").Hash);
+            Assert.Equal((int)DictionaryLogicType.Starter, configuration.Files.GetElementByBame("PrivacyProtectorUpdater.exe").LogicType);
             Assert.Equal("FREE", configuration.License["Type"].Value);
             Assert.NotNull(configuration.License["ExpirationDate"]);
             string saved = File.ReadAllText(Utils.AppConfigFileFullName);
@@ -44,7 +44,7 @@ namespace IPProtector.Tests
             Assert.DoesNotContain("PPVpnPlugin", saved);
 
             Run.SetStatic(typeof(Configuration), "instance", null);
-            Assert.Equal(md5, Configuration.Instance.Files.GetElementByBame("PPVpnPlugin").Hash);
+            Assert.Equal(md5, Configuration.Instance.Files.GetElementByBame("PPVpnPlugin.dll").Hash);
         }
 
         [Fact]

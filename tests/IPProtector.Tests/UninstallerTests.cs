@@ -11,6 +11,15 @@ namespace IPProtector.Tests
         const string DriverCode = "{11111111-2222-3333-4444-555555555555}";
         const string AppCode = "{AAAAAAAA-2222-3333-4444-555555555555}";
 
+        /// <summary>
+        /// No install record left over from another test.
+        /// </summary>
+        static void NoInstallRecord()
+        {
+            using (RegistryKey software = Registry.LocalMachine.CreateSubKey("Software"))
+                software.DeleteSubKeyTree("dalraTra", false);
+        }
+
         static string[] Removed(string log)
         {
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
@@ -41,6 +50,7 @@ namespace IPProtector.Tests
         [Fact]
         public void CodesThatAreNotGuidsAndShortCommandLinesRemoveNothing()
         {
+            NoInstallRecord();
             string log = Path.Combine(Run.TempDir(), "msiexec.log");
             Run.Program("IPProtectorUninstaller.exe", "-u \"not-a-code\"", "MSIEXEC_LOG", log);
             Run.Program("IPProtectorUninstaller.exe", "-u", "MSIEXEC_LOG", log);
@@ -50,6 +60,7 @@ namespace IPProtector.Tests
         [Fact]
         public void CopyStartsTheTempCopyWithUninstall()
         {
+            NoInstallRecord();
             string log = Path.Combine(Run.TempDir(), "msiexec.log");
             string copy = Path.Combine(Path.GetTempPath(), "IPProtectorUninstaller.exe");
             File.Delete(copy);

@@ -167,6 +167,8 @@ namespace IPProtector.ViewModels
                 {
                     plg.State = PluginState.Enabled;
                 }
+                ConnectDisconnectHeader = plg.State == PluginState.Enabled ? "Disconnect" : "Connect";
+                IconTrayBar = plg.State == PluginState.Enabled ? "/Resources/Icons/privacyprotector.ico" : "/Resources/Icons/privacyprotector_red.ico";
             }
         }
         #endregion //ConnectDisconnectCommand

@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
 
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -10,6 +12,7 @@ using System.Windows;
 
 using IPProtector.Commands;
 using Unity;
+using IPProtectorCommon;
 using IPProtectorCommon.Tools;
 using IPProtector.Scanner.DPI;
 
@@ -118,6 +121,42 @@ namespace IPProtector.Scanner.ViewModels
 
         internal bool IsScanning;
         internal bool IsInternet;
+
+        #region ScanCommand
+        DelegateCommand scanCommand;
+        public ICommand ScanCommand
+        {
+            get
+            {
+                if (scanCommand == null)
+                    scanCommand = new DelegateCommand(Scan, () => { return !IsScanning; });
+
+                return scanCommand;
+            }
+        }
+        /// <summary>
+        /// Resets the checks and runs them off the UI thread; connected means the first plugin is
+        /// Enabled. IsScanning holds the connect command back until the scan ends.
+        /// </summary>
+        void Scan()
+        {
+            IsScanning = true;
+            ResetScanner();
+            Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    IPluginService plugins = PluginService.Instance;
+                    bool isConnected = plugins.PluginsNamesList.Count > 0 && plugins.GetPluginByName(plugins.PluginsNamesList[0]).State == PluginState.Enabled;
+                    RunScanner(ref isConnected, MainViewModel.Instance.IsLatestVersion);
+                }
+                finally
+                {
+                    IsScanning = false;
+                }
+            });
+        }
+        #endregion //ScanCommand
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ScannerViewModel()

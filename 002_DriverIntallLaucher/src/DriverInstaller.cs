@@ -139,10 +139,10 @@ namespace DriverIntallLaucher
             {
                 var proc = Process.Start(psInfo);
 
-                // ReadToEnd blocks until the tool closes its output. Only the exact text "OK" or
-                // "FAILED" returns here, and those paths skip Clean, so the unpacked files stay on
-                // disk.
-                string result = proc.StandardOutput.ReadToEnd();
+                // ReadToEnd blocks until the tool closes its output. The tool prints its result as
+                // one line; only "OK" or "FAILED" (without the line break) returns here, and those
+                // paths skip Clean, so the unpacked files stay on disk.
+                string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
                 if (result == "OK")
                 {
                     return true;
@@ -187,7 +187,7 @@ namespace DriverIntallLaucher
             try
             {
                 var proc = Process.Start(psInfo);
-                string result = proc.StandardOutput.ReadToEnd();
+                string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
                 if (result == "OK")
                 {
                     return true;
@@ -239,6 +239,31 @@ namespace DriverIntallLaucher
             //保存资源文件
             byte[] resourceFile = GetResource(resourcePath + fileName);
             return SaveResource(Path.Combine(savePath, fileName), resourceFile);
+        }
+    }
+
+    /// <summary>
+    /// Run by the driver package's setup (installutil): Install unpacks the package and installs
+    /// the driver, and fails when the tool reports FAILED; Uninstall removes the driver.
+    /// </summary>
+    [RunInstaller(true)]
+    public class DriverIntallLaucherInstaller : Installer
+    {
+        public override void Install(System.Collections.IDictionary stateSaver)
+        {
+            base.Install(stateSaver);
+
+            if (!DriverInstaller.Install())
+            {
+                throw new InstallException("Driver installation failed.");
+            }
+        }
+
+        public override void Uninstall(System.Collections.IDictionary savedState)
+        {
+            base.Uninstall(savedState);
+
+            DriverInstaller.UnInstall();
         }
     }
 }

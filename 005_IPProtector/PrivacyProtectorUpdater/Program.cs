@@ -38,8 +38,8 @@ namespace PrivacyProtectorUpdater
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void Update(int processId, string configFileFullName, string appFileFullName, string logFileFullName)
         {
-            ILogger logger = Logger.Instance;
             Logger.Instance.LogFileFullName = logFileFullName;
+            ILogger logger = Logger.Instance;
 
             logger.LogInfo("Updater: waiting for process " + processId + " to end.");
             try
@@ -55,15 +55,17 @@ namespace PrivacyProtectorUpdater
             bool success = true;
             foreach (FileElement file in configuration.Files)
             {
+                string source = file.SourcePath + file.SourceName;
+                string destination = file.DestinationPath + file.DestinationName;
                 try
                 {
-                    File.Copy(file.SourcePath + file.SourceName, file.DestinationPath + file.DestinationName, true);
-                    logger.LogInfo("Updater: copied " + file.SourcePath + file.SourceName + " to " + file.DestinationPath + file.DestinationName);
+                    File.Copy(source, destination, true);
+                    logger.LogInfo("Updater: copied " + source + " to " + destination);
                 }
                 catch (Exception ex)
                 {
                     success = false;
-                    logger.LogError("Updater: copying " + file.SourcePath + file.SourceName + " failed: " + ex.Message);
+                    logger.LogError("Updater: copying " + source + " failed: " + ex.Message);
                 }
             }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
 using IPProtector.Models;
 using IPProtector.Properties;
@@ -58,12 +57,6 @@ namespace IPProtector.Tests
         public AppJobsTests(StandIns standIns)
         {
             this.standIns = standIns;
-        }
-
-        static string Md5(string file)
-        {
-            using (MD5 md5 = MD5.Create())
-                return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(file))).Replace("-", "");
         }
 
         static void WaitFor(Func<bool> condition)
@@ -183,7 +176,7 @@ namespace IPProtector.Tests
 
             Assert.True((bool)first.Values["IsNewFiles"]);
             Assert.Equal(File.ReadAllBytes(standIns.NewPlugin), File.ReadAllBytes(Utils.AppDataTmpDir + "PPVpnPlugin.dll"));
-            Assert.Equal(Md5(standIns.NewPlugin), Configuration.Instance.UpdatedFiles.GetElementByBame("PPVpnPlugin.dll").Hash);
+            Assert.Equal(Run.Md5(standIns.NewPlugin), Configuration.Instance.UpdatedFiles.GetElementByBame("PPVpnPlugin.dll").Hash);
             UConfiguration updater = new UConfiguration(Utils.UpdaterConfigFileFullName);
             Assert.Equal(UpdaterConfiguration.State.ToUpdate, updater.Status);
             Assert.Equal("PPVpnPlugin.dll", updater.Files.OfType<IPProtectorUpdateConfiguration.FileElement>().Single().SourceName);

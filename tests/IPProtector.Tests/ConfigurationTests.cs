@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using IPProtector.Models;
 using IPProtectorCommon;
 using Xunit;
@@ -28,9 +27,7 @@ namespace IPProtector.Tests
             string app = AppFolder();
             if (File.Exists(Utils.AppConfigFileFullName))
                 File.Delete(Utils.AppConfigFileFullName);
-            string md5;
-            using (MD5 hash = MD5.Create())
-                md5 = BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(app + "PPVpnPlugin.dll"))).Replace("-", "");
+            string md5 = Run.Md5(app + "PPVpnPlugin.dll");
 
             Configuration configuration = Configuration.Instance;
 

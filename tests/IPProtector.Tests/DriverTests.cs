@@ -86,14 +86,28 @@ namespace IPProtector.Tests
             Assert.False(File.Exists("/wodVPN.ocx") || File.Exists("/wodVPN.dll"));
         }
 
+        /// <summary>
+        /// The launcher in a setup folder of its own, with the environment its runs need there.
+        /// </summary>
+        string[] Launcher(out string setup)
+        {
+            setup = Run.TempDir();
+            File.Copy(Path.Combine(Run.BinDir, "DriverIntallLaucher.dll"), Path.Combine(setup, "DriverIntallLaucher.dll"));
+            return Env("LD_LIBRARY_PATH", Path.Combine(setup, "Driver"));
+        }
+
+        static string Installutil(string setup, string[] env)
+        {
+            return Run.Command("mono", "/usr/lib/mono/4.5/installutil.exe DriverIntallLaucher.dll", setup, env);
+        }
+
         [Fact]
         public void LauncherUnpacksAndInstallsThroughInstallutilAndUninstalls()
         {
-            string setup = Run.TempDir();
-            File.Copy(Path.Combine(Run.BinDir, "DriverIntallLaucher.dll"), Path.Combine(setup, "DriverIntallLaucher.dll"));
-            string[] env = Env("LD_LIBRARY_PATH", Path.Combine(setup, "Driver"));
+            string setup;
+            string[] env = Launcher(out setup);
 
-            string output = Run.Command("mono", "/usr/lib/mono/4.5/installutil.exe DriverIntallLaucher.dll", setup, env);
+            string output = Installutil(setup, env);
 
             Assert.DoesNotContain("Can not create installer", output);
             foreach (string file in new[] { "DriverInstalator.exe", "NetCfgLib.dll", "netsf.inf", "netsf_m.inf", "netsf.cat", "netsf_m.cat", "PPFlt.sys", "wodVPN.dll", "wodVPN.ocx", "msvcr100d.dll" })
@@ -108,12 +122,12 @@ namespace IPProtector.Tests
         [Fact]
         public void AFailedToolFailsTheLauncherInstall()
         {
-            string setup = Run.TempDir();
-            File.Copy(Path.Combine(Run.BinDir, "DriverIntallLaucher.dll"), Path.Combine(setup, "DriverIntallLaucher.dll"));
+            string setup;
+            string[] env = Launcher(out setup);
             // Another live program holds the network configuration's write lock.
             File.WriteAllText(Path.Combine(state, "netcfg.lock"), System.Diagnostics.Process.GetCurrentProcess().Id + " other program\n");
 
-            string output = Run.Command("mono", "/usr/lib/mono/4.5/installutil.exe DriverIntallLaucher.dll", setup, Env("LD_LIBRARY_PATH", Path.Combine(setup, "Driver")));
+            string output = Installutil(setup, env);
 
             Assert.Contains("Can not create installer", output);
             Assert.Contains("OnAfterRollback", output);

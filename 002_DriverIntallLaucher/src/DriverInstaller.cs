@@ -66,9 +66,10 @@ namespace DriverIntallLaucher
                     Directory.CreateDirectory(Path.GetDirectoryName(resourceFullPathName));
                 }
                 // FileMode.Create truncates an existing file before writing.
-                var fsObj = new FileStream(resourceFullPathName, FileMode.Create);
-                fsObj.Write(bytes, 0, bytes.Length);
-                fsObj.Close();
+                using (var fsObj = new FileStream(resourceFullPathName, FileMode.Create))
+                {
+                    fsObj.Write(bytes, 0, bytes.Length);
+                }
             }
             catch (System.Exception)
             {
@@ -108,11 +109,14 @@ namespace DriverIntallLaucher
                 driverFiles.Append("x86.");
             }
 
-            // Each file is written to the same driver folder. This method returns true whatever
-            // each Save returned.
+            // Each file is written to the same driver folder. The first file that cannot be saved
+            // ends the extraction with false.
             foreach (string file in fileList)
             {
-                Save(driverFiles.ToString(), driverDirectoryPath, file);
+                if (!Save(driverFiles.ToString(), driverDirectoryPath, file))
+                {
+                    return false;
+                }
             }
             return true;
         }
@@ -121,7 +125,10 @@ namespace DriverIntallLaucher
             // The path is built from the current working directory, which may differ from the
             // executable's folder.
             string currentDirectory = Directory.GetCurrentDirectory() + @"\Driver";
-            ExtractFiles(currentDirectory, FileList);
+            if (!ExtractFiles(currentDirectory, FileList))
+            {
+                return false;
+            }
 
             // The overwrite flag replaces any existing copy. Writing here needs rights to the
             // system folder.
@@ -135,31 +142,35 @@ namespace DriverIntallLaucher
             psInfo.CreateNoWindow = true;
             psInfo.UseShellExecute = false;
             psInfo.RedirectStandardOutput = true;
+            bool started = true;
             try
             {
-                var proc = Process.Start(psInfo);
-
-                // ReadToEnd blocks until the tool closes its output. The tool prints its result as
-                // one line; only "OK" or "FAILED" (without the line break) returns here, and those
-                // paths skip Clean, so the unpacked files stay on disk.
-                string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
-                if (result == "OK")
+                using (var proc = Process.Start(psInfo))
                 {
-                    return true;
-                }
-                else if (result == "FAILED")
-                {
-                    return false;
-                }
+                    // ReadToEnd blocks until the tool closes its output. The tool prints its result as
+                    // one line; only "OK" or "FAILED" (without the line break) returns here, and those
+                    // paths skip Clean, so the unpacked files stay on disk.
+                    string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
+                    if (result == "OK")
+                    {
+                        return true;
+                    }
+                    else if (result == "FAILED")
+                    {
+                        return false;
+                    }
 
-                // This is reached only when the output was neither exact value. The call then
-                // still ends in Clean and returns true.
-                proc.WaitForExit();
+                    // This is reached only when the output was neither exact value. The call then
+                    // still ends in Clean and returns true; a tool that cannot be started returns false.
+                    proc.WaitForExit();
+                }
             }
             catch (Win32Exception)
-            { }
+            {
+                started = false;
+            }
             Clean(currentDirectory, FileList);
-            return true;
+            return started;
         }
 
         /// <summary>
@@ -175,7 +186,10 @@ namespace DriverIntallLaucher
         public static bool UnInstall()
         {
             string currentDirectory = Directory.GetCurrentDirectory() + @"\Driver";
-            ExtractFiles(currentDirectory, UnInstallFileLisnt);
+            if (!ExtractFiles(currentDirectory, UnInstallFileLisnt))
+            {
+                return false;
+            }
 
             var psInfo = new ProcessStartInfo();
             psInfo.Verb = "runas";
@@ -184,26 +198,31 @@ namespace DriverIntallLaucher
             psInfo.CreateNoWindow = true;
             psInfo.UseShellExecute = false;
             psInfo.RedirectStandardOutput = true;
+            bool started = true;
             try
             {
-                var proc = Process.Start(psInfo);
-                string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
-                if (result == "OK")
+                using (var proc = Process.Start(psInfo))
                 {
-                    return true;
-                }
-                else if (result == "FAILED")
-                {
-                    return false;
-                }
+                    string result = proc.StandardOutput.ReadToEnd().TrimEnd('\r', '\n');
+                    if (result == "OK")
+                    {
+                        return true;
+                    }
+                    else if (result == "FAILED")
+                    {
+                        return false;
+                    }
 
-                proc.WaitForExit();
+                    proc.WaitForExit();
+                }
             }
             catch (Win32Exception)
-            { }
+            {
+                started = false;
+            }
 
             Clean(currentDirectory, UnInstallFileLisnt);
-            return true;
+            return started;
         }
 
         private static void Clean(string currentDirectory, string[] fileList)

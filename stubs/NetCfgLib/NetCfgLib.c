@@ -21,12 +21,12 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
-#define S_OK 0x0LL
-#define S_FALSE 0x1LL
-#define E_FILE_NOT_FOUND 0x80070002LL          /* HRESULT_FROM_WIN32(ERROR_FILE_NOT_FOUND) */
-#define E_INVALIDARG 0x80070057LL
-#define NETCFG_E_NOT_INITIALIZED 0x8004A021LL
-#define NETCFG_E_NO_WRITE_LOCK 0x8004A024LL
+#define S_OK 0x0u
+#define S_FALSE 0x1u
+#define E_FILE_NOT_FOUND 0x80070002u          /* HRESULT_FROM_WIN32(ERROR_FILE_NOT_FOUND) */
+#define E_INVALIDARG 0x80070057u
+#define NETCFG_E_NOT_INITIALIZED 0x8004A021u
+#define NETCFG_E_NO_WRITE_LOCK 0x8004A024u
 #define INVALID_HANDLE_VALUE ((intptr_t)-1)
 
 static void state_path(char *path, size_t size, const char *name)
@@ -57,7 +57,7 @@ static pid_t lock_holder(void)
 	return pid > 0 && (kill((pid_t)pid, 0) == 0 || errno == EPERM) ? (pid_t)pid : 0;
 }
 
-int64_t HrGetINetCfg(int fGetWriteLock, const char *lpszAppName)
+uint32_t HrGetINetCfg(int fGetWriteLock, const char *lpszAppName)
 {
 	char path[1024];
 	FILE *f;
@@ -77,7 +77,7 @@ int64_t HrGetINetCfg(int fGetWriteLock, const char *lpszAppName)
 	return S_OK;
 }
 
-int64_t HrReleaseINetCfg(int fHasWriteLock)
+uint32_t HrReleaseINetCfg(int fHasWriteLock)
 {
 	char path[1024];
 	if (!fHasWriteLock)
@@ -89,7 +89,7 @@ int64_t HrReleaseINetCfg(int fHasWriteLock)
 	return S_OK;
 }
 
-int64_t HrInstallNetComponent(const char *szComponentId, const void *pguidClass, const char *lpszInfFullPath)
+uint32_t HrInstallNetComponent(const char *szComponentId, const void *pguidClass, const char *lpszInfFullPath)
 {
 	char path[1024], line[1024], inf_path[1024], *c;
 	int driver = 0;
@@ -118,7 +118,7 @@ int64_t HrInstallNetComponent(const char *szComponentId, const void *pguidClass,
 	return S_OK;
 }
 
-int64_t HrUninstallNetComponent(const char *szComponentId)
+uint32_t HrUninstallNetComponent(const char *szComponentId)
 {
 	char path[1024];
 	if (!szComponentId || !*szComponentId)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace IPProtector.Tests
@@ -81,7 +80,6 @@ namespace IPProtector.Tests
             Assert.Equal("OK", Tool(package, "-u").Trim());
 
             Assert.False(File.Exists(Path.Combine(state, "netcfg", "pp_ppflt")));
-            for (int i = 0; i < 50 && Record("regsvr32.registered") != ""; i++) Thread.Sleep(100);
             Assert.Equal("", Record("regsvr32.registered"));
             Assert.False(File.Exists("/wodVPN.ocx") || File.Exists("/wodVPN.dll"));
         }
@@ -132,6 +130,19 @@ namespace IPProtector.Tests
             Assert.Contains("Can not create installer", output);
             Assert.Contains("OnAfterRollback", output);
             Assert.Equal("", Record("netcfg/pp_ppflt"));
+        }
+
+        [Fact]
+        public void AFileThatCannotBeUnpackedFailsTheLauncherInstallBeforeTheToolRuns()
+        {
+            string setup;
+            string[] env = Launcher(out setup);
+            // A folder stands where the driver file is to be written.
+            Directory.CreateDirectory(Path.Combine(setup, "Driver", "PPFlt.sys"));
+
+            Assert.Contains("Can not create installer", Installutil(setup, env));
+            Assert.Equal("", Record("netcfg/pp_ppflt"));
+            Assert.False(File.Exists(Path.Combine(setup, "wodVPN.ocx")));
         }
     }
 }

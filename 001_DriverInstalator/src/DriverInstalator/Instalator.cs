@@ -9,7 +9,7 @@ namespace DriverInstalator
 	/// </summary>
 	class Instalator
 	{
-		private enum HRESULT : long
+		private enum HRESULT : uint
 		{
 			S_FALSE = 0x0000001,
 			S_OK = 0x0000000,
@@ -145,14 +145,15 @@ namespace DriverInstalator
 				return false;
 			}
 
-			// If the device does not open, the component is uninstalled again and Install reports
-			// failure.
+			// If the device does not open, the component is uninstalled again, the write lock is
+			// released and Install reports failure.
 			if(false == SetupActions.PPDriver.PPDriver.CheckDriver())
 			{
 				System.Diagnostics.EventLog.WriteEntry(appName, "Checking driver. FAILED", System.Diagnostics.EventLogEntryType.Error);
 				try
 				{
 					hr = HrUninstallNetComponent(componentId);
+					HrReleaseINetCfg(true);
 				}
 				catch(Exception)
 				{
@@ -166,7 +167,7 @@ namespace DriverInstalator
 
 			try
 			{
-				// The write lock is released only after the driver check passes.
+				// After a passed driver check the write lock is released here.
 				hr = HrReleaseINetCfg(true);
 				if(hr != HRESULT.S_OK)
 				{
@@ -283,10 +284,9 @@ namespace DriverInstalator
 
 			try
 			{
-				// Process.Start returns as soon as regsvr32 starts. It does not wait for
-				// unregistering to finish.
+				// Unregistering must finish before the files are deleted below.
 				System.Diagnostics.Process.Start(System.IO.Path.Combine(Environment.SystemDirectory, "regsvr32.exe"),
-					"/u /s " + System.Environment.SystemDirectory + "\\wodVPN.ocx");
+					"/u /s " + System.Environment.SystemDirectory + "\\wodVPN.ocx").WaitForExit();
 			}
 			catch(Exception e)
 			{
@@ -297,7 +297,7 @@ namespace DriverInstalator
 			try
 			{
 				System.Diagnostics.Process.Start(System.IO.Path.Combine(Environment.SystemDirectory, "regsvr32.exe"),
-					"/u /s " + System.Environment.SystemDirectory + "\\wodVPN.dll");
+					"/u /s " + System.Environment.SystemDirectory + "\\wodVPN.dll").WaitForExit();
 			}
 			catch(Exception e)
 			{

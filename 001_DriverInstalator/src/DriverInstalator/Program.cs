@@ -20,10 +20,10 @@ namespace DriverInstalator
 			if (false == isElevated)
 			{
 				StringBuilder argsBuilder = new StringBuilder();
-				// Arguments are joined with no separator, so "-i" "x" becomes "-ix".
+				// Each argument is passed on quoted and followed by a space.
 				foreach (string arg in args)
 				{
-					argsBuilder.Append(arg);
+					argsBuilder.Append("\"" + arg + "\" ");
 				}
     
 				RunElevated(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase, argsBuilder.ToString());

@@ -106,14 +106,16 @@ namespace IPProtector
             }
             if (assemblyLocation == string.Empty)
             {
-                assemblyLocation = new Uri(Assembly.GetExecutingAssembly().Location).AbsolutePath;
+                assemblyLocation = Assembly.GetExecutingAssembly().Location;
             }
 
             //set run option
             assemblyLocation += " -autorun";
 
-            Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION);
-            rkApp.SetValue(keyName, assemblyLocation);
+            using (Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION))
+            {
+                rkApp.SetValue(keyName, assemblyLocation);
+            }
         }
 
         public static bool IsAutoStartEnabled(string keyName = "", string assemblyLocation = "")
@@ -124,25 +126,27 @@ namespace IPProtector
             }
             if (assemblyLocation == string.Empty)
             {
-                assemblyLocation = new Uri(Assembly.GetExecutingAssembly().Location).AbsolutePath;
+                assemblyLocation = Assembly.GetExecutingAssembly().Location;
             }
 
             //set run option
             assemblyLocation += " -autorun";
 
-            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REGISTRY_RUN_LOCATION);
-            if (rk == null)
+            using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REGISTRY_RUN_LOCATION))
             {
-                return false;
-            }
+                if (rk == null)
+                {
+                    return false;
+                }
 
-            string result = (string)rk.GetValue(keyName);
-            if (result == null)
-            {
-                return false;
-            }
+                string result = (string)rk.GetValue(keyName);
+                if (result == null)
+                {
+                    return false;
+                }
 
-            return result == assemblyLocation;
+                return result == assemblyLocation;
+            }
         }
 
         public static void UnSetAutoStart(string keyName = "")
@@ -152,8 +156,10 @@ namespace IPProtector
                 keyName = REGISTRY_KEY;
             }
 
-            Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION);
-            rkApp.DeleteValue(keyName);
+            using (Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION))
+            {
+                rkApp.DeleteValue(keyName);
+            }
         }
 
         [System.Reflection.ObfuscationAttribute(Exclude = true)]

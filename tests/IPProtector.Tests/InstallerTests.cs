@@ -63,5 +63,20 @@ namespace IPProtector.Tests
             Assert.Null(AutoStart());
             Assert.False(Directory.Exists(appData));
         }
+
+        [Fact]
+        public void AutostartWithoutAPathNamesTheExeAsItsFolderIsNamed()
+        {
+            string dir = Path.Combine(Run.TempDir(), "Program Files");
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, "IPProtector.exe");
+            File.Copy(typeof(IPProtectorInstaller).Assembly.Location, exe);
+
+            // Mono keeps a process's registry in memory, so the Run entry is read in the same run.
+            string entry = Run.Command("csharp", "-r:System.Configuration.Install.dll \"-r:" + exe + "\" -e 'IPProtector.IPProtectorInstaller.SetAutoStart();"
+                + " print(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@\"" + RunKey + "\").GetValue(\"BelriTix\")); IPProtector.IPProtectorInstaller.UnSetAutoStart();'", null);
+
+            Assert.Equal(exe + " -autorun", entry.Trim());
+        }
     }
 }

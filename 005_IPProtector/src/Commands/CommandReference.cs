@@ -40,6 +40,24 @@ namespace IPProtector.Commands
         public event EventHandler CanExecuteChanged;
 
         /// <summary>
+        /// Attached to the bound command and kept here, as CommandManager holds its handlers only
+        /// weakly. It raises CanExecuteChanged to whoever has subscribed by then.
+        /// </summary>
+        private readonly EventHandler commandCanExecuteChanged;
+
+        public CommandReference()
+        {
+            commandCanExecuteChanged = (sender, e) =>
+            {
+                EventHandler handler = CanExecuteChanged;
+                if (handler != null)
+                {
+                    handler(this, e);
+                }
+            };
+        }
+
+        /// <summary>
         /// Runs on every Command change and moves the CanExecuteChanged forwarding from the
         /// previous command to the new one.
         /// </summary>
@@ -52,12 +70,12 @@ namespace IPProtector.Commands
 
             if (oldCommand != null)
             {
-                oldCommand.CanExecuteChanged -= commandReference.CanExecuteChanged;
+                oldCommand.CanExecuteChanged -= commandReference.commandCanExecuteChanged;
             }
 
             if (newCommand != null)
             {
-                newCommand.CanExecuteChanged += commandReference.CanExecuteChanged;
+                newCommand.CanExecuteChanged += commandReference.commandCanExecuteChanged;
             }
 
         }

@@ -402,6 +402,7 @@ namespace IPProtector.Models
                 foreach (string pluginFilePath in pluginPathFilesToLoad)
                 {
                     Logger.Instance.LogInfo("Creating assembly from file: " + pluginFilePath);
+                    PluginDomain = null;
 
                     try
                     {
@@ -416,7 +417,10 @@ namespace IPProtector.Models
                         {
                             if (assemblyObject.IsSubclassOf(assemblyType))
                             {
-                                pluginsAppDomains.Add(PluginDomain);
+                                if (!pluginsAppDomains.Contains(PluginDomain))
+                                {
+                                    pluginsAppDomains.Add(PluginDomain);
+                                }
                                 pluginList[PluginAssemblyName.Name] = (CreatedAssembly.CreateInstance(assemblyObject.ToString()) as Plugin);
 
                                 Logger.Instance.LogInfo("Added assembly to pluginList: " + PluginAssemblyName.Name);
@@ -426,6 +430,12 @@ namespace IPProtector.Models
                     catch (Exception e)
                     {
                         Logger.Instance.LogError(e.ToString());
+                    }
+
+                    // A domain that holds no plugin is not kept.
+                    if (PluginDomain != null && !pluginsAppDomains.Contains(PluginDomain))
+                    {
+                        AppDomain.Unload(PluginDomain);
                     }
                 }
             }
@@ -445,6 +455,7 @@ namespace IPProtector.Models
             {
                 AppDomain.Unload(pluginAppDomain);
             }
+            pluginsAppDomains.Clear();
         }
 
         public Plugin GetPluginByName(string pluginName)

@@ -17,6 +17,7 @@ using Unity;
 using Unity.Resolution;
 using System.Text.RegularExpressions;
 using System.Reflection.Emit;
+using System.Runtime.InteropServices;
 
 namespace IPProtector.Models
 {
@@ -145,8 +146,58 @@ namespace IPProtector.Models
             return result;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2; //WTD_UI_NONE
+            public int fdwRevocationChecks = 0; //WTD_REVOKE_NONE
+            public int dwUnionChoice = 1; //WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public int dwStateAction = 0; //WTD_STATEACTION_IGNORE
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
+
         /// <summary>
-        /// Verify file signature
+        /// True when the file's Authenticode signature matches its content and its certificate
+        /// chains to a trusted root (WINTRUST_ACTION_GENERIC_VERIFY_V2).
+        /// </summary>
+        private static bool IsSignatureTrusted(string fileFullName)
+        {
+            WinTrustData data = new WinTrustData();
+            data.pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            Marshal.StructureToPtr(new WinTrustFileInfo() { pcwszFilePath = fileFullName }, data.pFile, false);
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(data.pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(data.pFile);
+            }
+        }
+
+        /// <summary>
+        /// Verify file signature: it must be valid and trusted, and made with the app's certificate
         /// </summary>
         /// <param name="fileFullName"></param>
         /// <returns></returns>
@@ -156,7 +207,7 @@ namespace IPProtector.Models
             try
             {
                 X509Certificate certificate = X509Certificate.CreateFromSignedFile(fileFullName);
-                if (certificate.Subject == appCert.Subject && certificate.Issuer == appCert.Issuer && certificate.GetPublicKeyString() == appCert.GetPublicKeyString())
+                if (IsSignatureTrusted(fileFullName) && certificate.Subject == appCert.Subject && certificate.Issuer == appCert.Issuer && certificate.GetPublicKeyString() == appCert.GetPublicKeyString())
                 {
                     result = true;
                 }
@@ -200,8 +251,10 @@ namespace IPProtector.Models
             //set run option
             assemblyLocation += " -autorun";
 
-            Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION);
-            rkApp.SetValue(keyName, assemblyLocation);
+            using (Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION))
+            {
+                rkApp.SetValue(keyName, assemblyLocation);
+            }
         }
 
         public static bool IsAutoStartEnabled(string keyName = "", string assemblyLocation = "")
@@ -219,19 +272,21 @@ namespace IPProtector.Models
             assemblyLocation += " -autorun";
 
 
-            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REGISTRY_RUN_LOCATION);
-            if (rk == null)
+            using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REGISTRY_RUN_LOCATION))
             {
-                return false;
-            }
+                if (rk == null)
+                {
+                    return false;
+                }
 
-            string result = (string)rk.GetValue(keyName);
-            if (result == null)
-            {
-                return false;
-            }
+                string result = (string)rk.GetValue(keyName);
+                if (result == null)
+                {
+                    return false;
+                }
 
-            return result == assemblyLocation;
+                return result == assemblyLocation;
+            }
         }
 
         public static void UnSetAutoStart(string keyName = "")
@@ -241,8 +296,10 @@ namespace IPProtector.Models
                 keyName = REGISTRY_KEY;
             }
 
-            Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION);
-            rkApp.DeleteValue(keyName);
+            using (Microsoft.Win32.RegistryKey rkApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_LOCATION))
+            {
+                rkApp.DeleteValue(keyName);
+            }
         }
 
         public static int[] GetVersionNumber(string path)

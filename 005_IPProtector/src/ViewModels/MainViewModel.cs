@@ -50,14 +50,18 @@ namespace IPProtector.ViewModels
         {
             // Each status line is appended with a line break. The trailing break is trimmed so the
             // text does not end in an empty line.
-            get { return L_logs.ToString().TrimEnd(new char[] { '\n', '\r' }); }
+            // The timer's thread, tasks and the UI thread all set it, so the builder is locked.
+            get { lock (L_logs) { return L_logs.ToString().TrimEnd(new char[] { '\n', '\r' }); } }
             set
             {
                 // Empty messages are ignored, so an empty assignment neither adds a line nor
                 // notifies.
                 if (value != string.Empty)
                 {
-                    L_logs.AppendLine(value);
+                    lock (L_logs)
+                    {
+                        L_logs.AppendLine(value);
+                    }
                     OnPropertyChanged("L_Status");
                 }
             }

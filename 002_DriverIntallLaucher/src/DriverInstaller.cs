@@ -94,7 +94,6 @@ namespace DriverIntallLaucher
 
         private static bool ExtractFiles(string saveDirectory, string[] fileList)
         {
-            string driverDirectoryPath = saveDirectory;
             var driverFiles = new StringBuilder();
             driverFiles.Append("Files.");
 
@@ -113,7 +112,7 @@ namespace DriverIntallLaucher
             // ends the extraction with false.
             foreach (string file in fileList)
             {
-                if (!Save(driverFiles.ToString(), driverDirectoryPath, file))
+                if (!Save(driverFiles.ToString(), saveDirectory, file))
                 {
                     return false;
                 }

@@ -71,25 +71,25 @@ namespace IPProtectorUninstaller
 
                     #region Find Registry Values
                     string mainSubKey = @"Software";                // HKLM\Software registry folder.
-                    string riccoVPNSubKey = @"dalraTra";                // HKLM\Software\dalraTra   registry folder.
-                    string ipProtectorSubKey = @"Ricco";            // HKLM\Software\Ricco  registry folder.
-                    string AppBaseDirKey = @"AppBaseDir";           // HKLM\Software\ValueName Key.
-                    string drProductCodeKey = @"driverInstallerId"; // HKLM\Software\ValueName Key.
+                    string companySubKey = @"dalraTra";             // HKLM\Software\dalraTra   registry folder.
+                    string ipProtectorSubKey = @"Ricco";            // HKLM\Software\dalraTra\Ricco  registry folder.
+                    string AppBaseDirKey = @"AppBaseDir";           // HKLM\Software\dalraTra\Ricco value name.
+                    string drProductCodeKey = @"driverInstallerId"; // HKLM\Software\dalraTra\Ricco value name.
                     string drProductCode = null;                    // Found Driver MSIProduct code.
                     string appBaseDir = null;                       // Found IPProtector base dir.
 
                     RegistryKey rkHKLM_Software = null; // HKLM\mainSubKey      - Software
-                    RegistryKey rkHKLM_Ricco = null;    // HKLM\Software\vpnSubKey - dalraTra
-                    RegistryKey rkHKLM_Key = null;      // HKLM\Software\KeySubKey - Ricco
+                    RegistryKey rkHKLM_Company = null;  // HKLM\Software\companySubKey - dalraTra
+                    RegistryKey rkHKLM_Ricco = null;    // HKLM\Software\dalraTra\ipProtectorSubKey - Ricco
 
                     try // Find AppBaseDir
                     {
                         rkHKLM_Software = Registry.LocalMachine.OpenSubKey(mainSubKey);
-                        rkHKLM_Ricco = rkHKLM_Software.OpenSubKey(riccoVPNSubKey);
-                        rkHKLM_Key = rkHKLM_Ricco.OpenSubKey(ipProtectorSubKey);
+                        rkHKLM_Company = rkHKLM_Software.OpenSubKey(companySubKey);
+                        rkHKLM_Ricco = rkHKLM_Company.OpenSubKey(ipProtectorSubKey);
                         // A missing key or value leaves appBaseDir null, and the install folder
                         // deletion further down is skipped.
-                        appBaseDir = rkHKLM_Key.GetValue(AppBaseDirKey) as string;
+                        appBaseDir = rkHKLM_Ricco.GetValue(AppBaseDirKey) as string;
                     }
                     catch (Exception)
                     {
@@ -97,8 +97,8 @@ namespace IPProtectorUninstaller
                     }
                     finally
                     {
-                        if (rkHKLM_Key != null) rkHKLM_Key.Close();
                         if (rkHKLM_Ricco != null) rkHKLM_Ricco.Close();
+                        if (rkHKLM_Company != null) rkHKLM_Company.Close();
                         if (rkHKLM_Software != null) rkHKLM_Software.Close();
                     }
 
@@ -107,9 +107,9 @@ namespace IPProtectorUninstaller
                         // The same key chain is opened again because the first block closed it.
                         // Any missing key throws, which leaves the product code null.
                         rkHKLM_Software = Registry.LocalMachine.OpenSubKey(mainSubKey);
-                        rkHKLM_Ricco = rkHKLM_Software.OpenSubKey(riccoVPNSubKey);
-                        rkHKLM_Key = rkHKLM_Ricco.OpenSubKey(ipProtectorSubKey);
-                        drProductCode = rkHKLM_Key.GetValue(drProductCodeKey) as string;
+                        rkHKLM_Company = rkHKLM_Software.OpenSubKey(companySubKey);
+                        rkHKLM_Ricco = rkHKLM_Company.OpenSubKey(ipProtectorSubKey);
+                        drProductCode = rkHKLM_Ricco.GetValue(drProductCodeKey) as string;
                     }
                     catch (Exception)
                     {
@@ -117,8 +117,8 @@ namespace IPProtectorUninstaller
                     }
                     finally
                     {
-                        if (rkHKLM_Key != null) rkHKLM_Key.Close();
                         if (rkHKLM_Ricco != null) rkHKLM_Ricco.Close();
+                        if (rkHKLM_Company != null) rkHKLM_Company.Close();
                         if (rkHKLM_Software != null) rkHKLM_Software.Close();
                     }
                     #endregion Find Registry Values
@@ -187,7 +187,7 @@ namespace IPProtectorUninstaller
                         // on the parent. This removes the whole dalraTra tree, including the Ricco
                         // values read above.
                         rkHKLM_Software = Registry.LocalMachine.OpenSubKey(mainSubKey, true);
-                        rkHKLM_Software.DeleteSubKeyTree(riccoVPNSubKey);
+                        rkHKLM_Software.DeleteSubKeyTree(companySubKey);
                     }
                     catch(Exception)
                     {

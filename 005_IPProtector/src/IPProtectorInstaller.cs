@@ -87,8 +87,7 @@ namespace IPProtector
 
             if (Context.Parameters["setautostart"] != null && Context.Parameters["setautostart"].ToString() == "1")
             {
-                string assemblyLocation = path;
-                SetAutoStart("", assemblyLocation);
+                SetAutoStart("", path);
             }
 
             Thread.Sleep(2000);

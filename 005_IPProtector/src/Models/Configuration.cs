@@ -236,8 +236,7 @@ namespace IPProtector.Models
 
             if (configGroup != null) {
 
-                ConfigurationSectionGroup csg2 = config.GetSectionGroup(sectionGroupName);
-                foreach (ConfigurationSection section in csg2.Sections) {
+                foreach (ConfigurationSection section in configGroup.Sections) {
                     SaveConfigSection(section);
                 }
                 // Only the group need to be saved now, not each section. 

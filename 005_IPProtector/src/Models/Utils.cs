@@ -92,7 +92,7 @@ namespace IPProtector.Models
 
             //set up updater data
             UpdaterConfigFile = "IPProtectorUpdate.config";
-            UpdaterConfigFileFullName = AppDataDir + UpdaterConfigFile; ;
+            UpdaterConfigFileFullName = AppDataDir + UpdaterConfigFile;
             UpdaterMainFile = "PrivacyProtectorUpdater.exe";
             UpdaterMainFileFullName = AppDataDir + UpdaterMainFile;
             UpdaterDllFile = "IPProtectorUpdateConfiguration.dll";

@@ -203,7 +203,7 @@ namespace IPProtector.Models
         {
             bool result = true;
             string fileHash;
-            string idleFileName = null;
+            string referencedFileName = null;
             Assembly referencedAssembly;
             var assemblyNames = assembly.GetReferencedAssemblies();
             foreach (AssemblyName assemblyName in assemblyNames)
@@ -211,8 +211,8 @@ namespace IPProtector.Models
                 referencedAssembly = domaninForTest.Load(assemblyName);
                 if (referencedAssembly.CodeBase != null && referencedAssembly.CodeBase != string.Empty)
                 {
-                    idleFileName = referencedAssembly.Location;
-                    if (File.Exists(idleFileName) == true)
+                    referencedFileName = referencedAssembly.Location;
+                    if (File.Exists(referencedFileName) == true)
                     {
                         if (!checkedAssemblies.Contains(referencedAssembly.FullName))
                         {
@@ -222,9 +222,9 @@ namespace IPProtector.Models
                             {
                                 break;
                             }
-                            else if (!Utils.CheckFileSignature(idleFileName))
+                            else if (!Utils.CheckFileSignature(referencedFileName))
                             {
-                                fileHash = Utils.GetHash(null, idleFileName);
+                                fileHash = Utils.GetHash(null, referencedFileName);
                                 if (!registeredFiles.OfType<FileElement>().Any(f => f.Hash == fileHash))
                                 {
                                     result = false;
@@ -281,8 +281,7 @@ namespace IPProtector.Models
             // Check checksum
             if (checkChecksum && assemblyFilePath != null && fileConfigObject != null && fileConfigObject.Hash != null)
             {
-                var fullPluginFilename = assemblyFilePath;
-                string checkSum = Utils.GetHash(null, fullPluginFilename);
+                string checkSum = Utils.GetHash(null, assemblyFilePath);
 
                 isValidChecksum = fileConfigObject.Hash == checkSum;
                 if (isValidChecksum)

@@ -181,26 +181,26 @@ namespace IPProtector.Scanner.Objects
             add
             {
                 ScanPropertyEventHandler handler = OnUpdateEvent;
-                ScanPropertyEventHandler handler2;
+                ScanPropertyEventHandler expected;
                 do
                 {
-                    handler2 = handler;
-                    ScanPropertyEventHandler value2 = (ScanPropertyEventHandler)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnUpdateEvent, value2, handler2);
+                    expected = handler;
+                    ScanPropertyEventHandler changed = (ScanPropertyEventHandler)Delegate.Combine(expected, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnUpdateEvent, changed, expected);
                 }
-                while (handler != handler2);
+                while (handler != expected);
             }
             remove
             {
                 ScanPropertyEventHandler handler = OnUpdateEvent;
-                ScanPropertyEventHandler handler2;
+                ScanPropertyEventHandler expected;
                 do
                 {
-                    handler2 = handler;
-                    ScanPropertyEventHandler value2 = (ScanPropertyEventHandler)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnUpdateEvent, value2, handler2);
+                    expected = handler;
+                    ScanPropertyEventHandler changed = (ScanPropertyEventHandler)Delegate.Remove(expected, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnUpdateEvent, changed, expected);
                 }
-                while (handler != handler2);
+                while (handler != expected);
             }
         }
         /// <summary>
@@ -252,26 +252,26 @@ namespace IPProtector.Scanner.Objects
             add
             {
                 ScanPropertyEventHandler handler = OnResetEvent;
-                ScanPropertyEventHandler handler2;
+                ScanPropertyEventHandler expected;
                 do
                 {
-                    handler2 = handler;
-                    ScanPropertyEventHandler value2 = (ScanPropertyEventHandler)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnResetEvent, value2, handler2);
+                    expected = handler;
+                    ScanPropertyEventHandler changed = (ScanPropertyEventHandler)Delegate.Combine(expected, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnResetEvent, changed, expected);
                 }
-                while (handler != handler2);
+                while (handler != expected);
             }
             remove
             {
                 ScanPropertyEventHandler handler = OnResetEvent;
-                ScanPropertyEventHandler handler2;
+                ScanPropertyEventHandler expected;
                 do
                 {
-                    handler2 = handler;
-                    ScanPropertyEventHandler value2 = (ScanPropertyEventHandler)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnResetEvent, value2, handler2);
+                    expected = handler;
+                    ScanPropertyEventHandler changed = (ScanPropertyEventHandler)Delegate.Remove(expected, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ScanPropertyEventHandler>(ref OnResetEvent, changed, expected);
                 }
-                while (handler != handler2);
+                while (handler != expected);
             }
         }
         /// <summary>

@@ -239,10 +239,10 @@ namespace IPProtector.Scanner.ViewModels
         {
             // Builds the fixed list of checks. Each handler runs on Update, receives its object as
             // s and sets CurrentState and ThreatsCount, and in most branches PostTitle. The order
-            // of temp.Add is the order shown and scanned.
+            // of scannerObjects.Add is the order shown and scanned.
             ScannerObject obj = null;
             ScannerObject subobj = null;
-            List<ScannerObject> temp = new List<ScannerObject>();
+            List<ScannerObject> scannerObjects = new List<ScannerObject>();
 
 
             #region RISK ANALYSIS
@@ -277,7 +277,7 @@ namespace IPProtector.Scanner.ViewModels
 
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
 
@@ -307,7 +307,7 @@ namespace IPProtector.Scanner.ViewModels
                 }
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region IP ADDRESS
@@ -321,8 +321,8 @@ namespace IPProtector.Scanner.ViewModels
 
                 // The lookup runs whether or not the tunnel is connected, so every scan waits for
                 // it.
-                APIScanServer test = new APIScanServer();
-                string result = test.HandleRequest(APIScanServer.ApiServerCommand.ip);
+                APIScanServer scanServer = new APIScanServer();
+                string result = scanServer.HandleRequest(APIScanServer.ApiServerCommand.ip);
                 ScannerObject o = s as ScannerObject;
 
                 // p[0] bool is connected
@@ -363,7 +363,7 @@ namespace IPProtector.Scanner.ViewModels
 
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region LOCATION
@@ -375,8 +375,8 @@ namespace IPProtector.Scanner.ViewModels
             obj.OnUpdate += new ScanPropertyEventHandler(delegate(object s, object[] p)
             {
                 // p[0] bool is connected
-                APIScanServer test = new APIScanServer();
-                string result = test.HandleRequest(APIScanServer.ApiServerCommand.city);
+                APIScanServer scanServer = new APIScanServer();
+                string result = scanServer.HandleRequest(APIScanServer.ApiServerCommand.city);
                 ScannerObject o = s as ScannerObject;
 
                 // Same three-way rule as the IP address check, applied to the city lookup.
@@ -409,7 +409,7 @@ namespace IPProtector.Scanner.ViewModels
                 }
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region INTERNET ACTIVITY
@@ -420,10 +420,10 @@ namespace IPProtector.Scanner.ViewModels
 
             obj.OnUpdate += new ScanPropertyEventHandler(delegate(object s, object[] p)
             {
-                APIScanServer test = new APIScanServer();
+                APIScanServer scanServer = new APIScanServer();
 
                 // p[0] bool is connected
-                string result = test.HandleRequest(APIScanServer.ApiServerCommand.ports);
+                string result = scanServer.HandleRequest(APIScanServer.ApiServerCommand.ports);
                 ScannerObject o = s as ScannerObject;
 
                 if (!(bool)p[0])
@@ -458,7 +458,7 @@ namespace IPProtector.Scanner.ViewModels
                 
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region CONNECTION PRIVACY
@@ -498,8 +498,8 @@ namespace IPProtector.Scanner.ViewModels
             {
                 // p[0] bool is connected
 
-                APIScanServer test = new APIScanServer();
-                string result = test.HandleRequest(APIScanServer.ApiServerCommand.isp);
+                APIScanServer scanServer = new APIScanServer();
+                string result = scanServer.HandleRequest(APIScanServer.ApiServerCommand.isp);
                 ScannerObject o = s as ScannerObject;
 
                 // Same three-way rule as the IP address check, applied to the provider lookup.
@@ -546,7 +546,6 @@ namespace IPProtector.Scanner.ViewModels
                 // p[0] bool is connected
                 if (!(bool)p[0])
                 {
-                    APIScanServer test = new APIScanServer();
                     // ThreatsCount briefly holds the raw connection count and is then cut to 0 or
                     // 1, so this row never adds more than one problem. Six or more counts as Many:
                     // 3 connections gives Few and 0 problems, 12 gives Many and 1.
@@ -578,7 +577,7 @@ namespace IPProtector.Scanner.ViewModels
 
      
             obj.Children.Add(subobj);
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
          
 
@@ -699,7 +698,7 @@ namespace IPProtector.Scanner.ViewModels
             obj.Children.Add(subobj);
 
             
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region BELRITIX PRO FEATURES
@@ -860,7 +859,7 @@ namespace IPProtector.Scanner.ViewModels
             obj.Children.Add(subobj);
 
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
             #endregion
 
             #region BELRITIX PRO LICENSE
@@ -916,14 +915,14 @@ namespace IPProtector.Scanner.ViewModels
                 }
             });
 
-            temp.Add(obj);
+            scannerObjects.Add(obj);
         #endregion
 
         #endregion
 
         #endregion
 
-            return temp;
+            return scannerObjects;
         }
 
     }
